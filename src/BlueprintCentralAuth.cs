@@ -815,6 +815,7 @@ namespace BlueprintCentral.Authentication
             Stream newStream = myRequest.GetRequestStream();
             newStream.Write(Data, 0, Data.Length);
             newStream.Close();
+            myRequest.GetResponse().Close();
         }
     }
 }

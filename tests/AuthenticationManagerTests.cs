@@ -90,7 +90,8 @@ namespace BlueprintCentral.Authentication.Tests
             AuthenticatedUser user = Login("logout@example.com", Register("logout@example.com"));
             AuthenticationManager manager = new AuthenticationManager();
             Assert.True(manager.Logout(user.UserProfileID));
-            Assert.False(manager.AuthenticateUser(String.Empty, String.Empty, user.UserGUID, out user));
+            AuthenticatedUser again;
+            Assert.False(manager.AuthenticateUser(String.Empty, String.Empty, user.UserGUID, out again));
         }
 
         [Fact]

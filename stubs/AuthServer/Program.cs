@@ -23,7 +23,6 @@ namespace BlueprintCentral.Authentication.Stubs
         public string FirstName = String.Empty;
         public string LastName = String.Empty;
         public string Password = String.Empty;
-        public DateTime LastLogin = DateTime.Now;
     }
 
     /// <summary>
@@ -175,8 +174,7 @@ namespace BlueprintCentral.Authentication.Stubs
                 logins[guid] = login;
             }
             User found = login.User;
-            found.LastLogin = DateTime.Now;
-            string lastLogin = found.LastLogin.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+            string lastLogin = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
             response.AddHeader("BC-ERROR", "*,");
             response.AddHeader("BC-USER-PROFILEID", found.ProfileID.ToString());
             response.AddHeader("BC-USER-FIRSTNAME", found.FirstName);

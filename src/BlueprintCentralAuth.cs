@@ -348,7 +348,7 @@ namespace BlueprintCentral.Authentication
                     xmlTag = Regex.Replace(xmlTag, "<(.|\\n)*?>", "");
                     if (xmlTag != "")
                     {
-                        this.lastLoggedInDate = Convert.ToDateTime(xmlTag);
+                        this.lastLoggedInDate = Convert.ToDateTime(xmlTag, new CultureInfo("en-US"));
                     }
                 }
                 regEx = new Regex(@"<ADMIN>(.|\n)*?</ADMIN>");
@@ -722,7 +722,7 @@ namespace BlueprintCentral.Authentication
             newStream.Close();
             try
             {
-                HttpWebResponse retResponse = myRequest.GetResponse() as HttpWebResponse;
+                using HttpWebResponse retResponse = myRequest.GetResponse() as HttpWebResponse;
                 if (retResponse.GetResponseHeader("BC-ERROR") == "*,")
                 {
                     dummyUser.UserProfileID = Convert.ToInt32(retResponse.GetResponseHeader("BC-USER-PROFILEID"));

@@ -5,7 +5,7 @@ using Xunit;
 namespace BlueprintCentral.Authentication.Tests
 {
     /// <summary>
-    /// Each job of the library against the stand-in service, through the settings of App.config as a caller has them
+    /// Each operation of the library against the stand-in service, through the settings of App.config as a caller has them
     /// </summary>
     public class AuthenticationManagerTests : IClassFixture<AuthServerFixture>
     {
